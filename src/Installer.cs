@@ -102,16 +102,15 @@ namespace FullmoonStoreWP81
                         }
                     } catch (Exception e) { }
                 }
+                await ShowInstallationOutPut(InstallerOutputPath);
 
-                // A cancelled request is still judged by the output text below, so it can also be
-                // reported as done.
-                if (cancellationTokenSource.IsCancellationRequested) {
-                    showOutput("Request terminated");
-                }
+                // A cancelled request is reported as terminated and fails.
                 // The result is judged only from the last non-empty read of the output file. Any
                 // "error" or "failed" text, in any case, counts as failure. If nothing was ever
                 // read, latestMessage stays empty and the install is reported as done.
-                if (latestMessage != null && (latestMessage.ToLower().Contains("error") || latestMessage.ToLower().Contains("failed"))) {
+                if (cancellationTokenSource.IsCancellationRequested) {
+                    showOutput("Request terminated");
+                } else if (latestMessage != null && (latestMessage.ToLower().Contains("error") || latestMessage.ToLower().Contains("failed"))) {
                     showOutput("Installation failed");
                 } else {
                     success = true;
