@@ -81,8 +81,9 @@ public static class PhoneShell
         String app = Path.GetFileNameWithoutExtension(package);
         if (flag == "-u") {
             foreach (String place in new[] { "PhoneMemory", "SDCard" }) {
-                if (Directory.Exists(Path.Combine(storage, place, app))) {
-                    Directory.Delete(Path.Combine(storage, place, app), true);
+                String installed = Path.Combine(storage, place, app);
+                if (Directory.Exists(installed)) {
+                    Directory.Delete(installed, true);
                 }
             }
             return "Uninstalled " + app;
