@@ -34,6 +34,7 @@ namespace FullmoonStoreWP81
             }
 
             Boolean success = false;
+            TelnetClient client = this.telnetClient;
 
 
             String InstallationFlag = "-di";
@@ -47,6 +48,9 @@ namespace FullmoonStoreWP81
             string InstallationConfirmationFile = Path.GetFileNameWithoutExtension(XAPFile.Name) + ".txt";
             string InstallationOutputFile = Path.GetFileNameWithoutExtension(XAPFile.Name) + "Output.txt";
 
+            // A cancelled run's script can still finish later and leave its files, which would end
+            // this run's poll at once, so they go before the new script is written.
+            await DeleteInstallationConfirmFileByXAP(XAPFile.Path);
 
             StorageFile InstallationFile = await this.LocalData.CreateFileAsync(InstallationBatFileName, CreationCollisionOption.ReplaceExisting);
        
@@ -71,7 +75,12 @@ namespace FullmoonStoreWP81
                     // then replaces the source, so this install polls against a fresh token.
                     cancellationTokenSource.Cancel();
                 } catch (Exception e) { }
-                await SendCommand(InstallationCommand);
+                Task sending = SendCommand(InstallationCommand);
+                // SendCommand replaces the source and the client before its first wait, so this
+                // install polls against its own token and later disconnects its own client.
+                CancellationToken token = cancellationTokenSource.Token;
+                client = this.telnetClient;
+                await sending;
 
                 // This returns a bare file name, unlike the confirm path, because
                 // ShowInstallationOutPut resolves it with LocalData.GetFileAsync. The confirm path
@@ -87,10 +96,10 @@ namespace FullmoonStoreWP81
                         InstallationConfiration = true;
                     }
                 } catch (Exception e) { }
-                // Polls once a second until the confirmation file appears or Cancel is called.
-                // With no cancel and no confirmation file, the loop never ends.
+                // Polls once a second until the confirmation file appears or the request is
+                // cancelled: by Cancel, by a later install or by a failed connect or send.
                 while (!InstallationConfiration) {
-                    if (cancellationTokenSource.IsCancellationRequested) {
+                    if (token.IsCancellationRequested) {
                         break;
                     }
                     await ShowInstallationOutPut(InstallerOutputPath);
@@ -108,7 +117,7 @@ namespace FullmoonStoreWP81
                 // The result is judged only from the last non-empty read of the output file. Any
                 // "error" or "failed" text, in any case, counts as failure. If nothing was ever
                 // read, latestMessage stays empty and the install is reported as done.
-                if (cancellationTokenSource.IsCancellationRequested) {
+                if (token.IsCancellationRequested) {
                     showOutput("Request terminated");
                 } else if (latestMessage != null && (latestMessage.ToLower().Contains("error") || latestMessage.ToLower().Contains("failed"))) {
                     showOutput("Installation failed");
@@ -117,9 +126,9 @@ namespace FullmoonStoreWP81
                     showOutput("Installation done");
                 }
             }
-            // telnetClient is set by SendCommand. If the script file was null, SendCommand never
-            // ran, so this is null on a first call.
-            this.telnetClient.Disconnect();
+            // If the script file was null, SendCommand never ran, so this is the earlier client,
+            // or null on a first call.
+            client.Disconnect();
 
             showOutput("Cleaning temp files..");
             await DeleteInstallationConfirmFileByXAP(XAPFile.Path);
@@ -135,11 +144,12 @@ namespace FullmoonStoreWP81
 
         /// <summary>
         /// Each call builds a new token source and a new client, and tears down any earlier client
-        /// first. The 3-second value and the token go to TelnetClient. Connection errors are only
-        /// reported through output, never thrown to the caller.
+        /// first. The 3-second value and the token go to TelnetClient. Connection errors are reported
+        /// through output and cancel this call's token, never thrown to the caller.
         /// </summary>
         public async Task SendCommand(String command, Boolean closeAfterCommand = false) {
             cancellationTokenSource = new CancellationTokenSource();
+            CancellationTokenSource source = cancellationTokenSource;
             if (this.telnetClient != null) {
                 try {
                     this.telnetClient.Disconnect();
@@ -170,6 +180,7 @@ namespace FullmoonStoreWP81
                 } catch (Exception ex) {
                     Exception exs = ex;
                     showOutput(exs.Message);
+                    source.Cancel();
                 }
             });
         }

@@ -44,6 +44,9 @@ public class InstallerTests
     [InlineData(true, "SDCard", "PhoneMemory")]
     public async Task InstallsIntoTheChosenStorage(Boolean sd, String place, String otherPlace) {
         String app = "Good" + place;
+        // A confirmation file left by an earlier run that was cancelled and finished later.
+        Directory.CreateDirectory(Path.Combine("LocalState", "xapInstallers"));
+        File.WriteAllText(Path.Combine("LocalState", "xapInstallers", app + ".txt"), "All done");
         Assert.True(await installer.InstallApp(await Package(app, true), sd));
 
         Assert.Contains("Installation done", shown);
@@ -59,17 +62,36 @@ public class InstallerTests
         Assert.Contains("Installation failed", shown);
     }
 
-    [Fact]
-    public async Task CancelEndsAnInstallAsTerminated() {
+    // The second case is the phone's shell closing the connection before the command is sent.
+    [Theory]
+    [InlineData("Command sent..", true)]
+    [InlineData("Telnet Connected", false)]
+    public async Task CancelOrALostConnectionEndsAnInstallAsTerminated(String trigger, Boolean cancel) {
         installer.output = new Action<String>(message => {
             lock (shown) shown.Add(message);
-            if (message == "Command sent..") installer.Cancel();
+            if (message == trigger && cancel) installer.Cancel();
+            else if (message == trigger) installer.telnetClient.Disconnect();
         });
 
-        Assert.False(await installer.InstallApp(await Package("Cancelled", true)));
+        Assert.False(await installer.InstallApp(await Package("Cancelled" + cancel, true)).WaitAsync(TimeSpan.FromSeconds(30)));
 
         Assert.Contains("Request terminated", shown);
         Assert.DoesNotContain("Installation done", shown);
+    }
+
+    [Fact]
+    public async Task ASecondInstallEndsTheFirstAndStillInstalls() {
+        var sent = new TaskCompletionSource<Boolean>(TaskCreationOptions.RunContinuationsAsynchronously);
+        installer.output = new Action<String>(message => {
+            lock (shown) shown.Add(message);
+            if (message == "Command sent..") sent.TrySetResult(true);
+        });
+        StorageFile second = await Package("Second", true);
+
+        Task<Boolean> first = installer.InstallApp(await Package("First", true));
+        await sent.Task;
+        Assert.True(await installer.InstallApp(second).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.False(await first.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     [Fact]
