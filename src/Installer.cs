@@ -178,8 +178,7 @@ namespace FullmoonStoreWP81
                         this.telnetClient.Disconnect();
                     }
                 } catch (Exception ex) {
-                    Exception exs = ex;
-                    showOutput(exs.Message);
+                    showOutput(ex.Message);
                     source.Cancel();
                 }
             });
