@@ -264,21 +264,21 @@ namespace FullmoonStoreWP81
 
 
         private String GetInstallationFileByXAP(String XAPLocation) {
-            String KnownPath = LocalData.Path;
-            string unlockfile = KnownPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".bat";
-            return unlockfile;
+            String LocalDirPath = LocalData.Path;
+            string filePath = LocalDirPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".bat";
+            return filePath;
         }
 
 
         private String GetInstallationConfirmFileByXAP(String XAPLocation) {
-            String KnownPath = LocalData.Path;
-            string unlockfile = KnownPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".txt";
-            return unlockfile;
+            String LocalDirPath = LocalData.Path;
+            string filePath = LocalDirPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".txt";
+            return filePath;
         }
 
         private String GetInstallationOutputFileByXAP(String XAPLocation) {
-            string unlockfile = System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + "Output.txt";
-            return unlockfile;
+            string filePath = System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + "Output.txt";
+            return filePath;
         }
 
         /// <summary>
@@ -288,9 +288,9 @@ namespace FullmoonStoreWP81
         private async Task DeleteInstallationConfirmFileByXAP(String XAPLocation) {
             string filename = System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".txt";
             try {
-                StorageFile ll = await LocalData.GetFileAsync(filename);
-                if (ll != null) {
-                    await ll.DeleteAsync();
+                StorageFile file = await LocalData.GetFileAsync(filename);
+                if (file != null) {
+                    await file.DeleteAsync();
                 }
             } catch (Exception e) { }
 
@@ -307,10 +307,10 @@ namespace FullmoonStoreWP81
         //---BatFile
         private String GetInstallationFileByXAP(StorageFile XAPFile) {
             if (XAPFile != null) {
-                String KnownPath = XAPFile.Path;
+                String XAPLocation = XAPFile.Path;
                 string LocalDirPath = LocalData.Path;
-                string unlockfile = LocalDirPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(KnownPath) + ".bat";
-                return unlockfile;
+                string filePath = LocalDirPath + "\\" + System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".bat";
+                return filePath;
             } else return "File is null";
         }
 
@@ -318,9 +318,9 @@ namespace FullmoonStoreWP81
         private async Task DeleteInstallationOutputFileByXAP(String XAPLocation) {
             string filename = System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + "Output.txt";
             try {
-                StorageFile ll = await LocalData.GetFileAsync(filename);
-                if (ll != null) {
-                    await ll.DeleteAsync();
+                StorageFile file = await LocalData.GetFileAsync(filename);
+                if (file != null) {
+                    await file.DeleteAsync();
                 }
             } catch (Exception e) { }
 
@@ -329,9 +329,9 @@ namespace FullmoonStoreWP81
         private async Task DeleteInstallationBatFileByXAP(String XAPLocation) {
             string filename = System.IO.Path.GetFileNameWithoutExtension(XAPLocation) + ".bat";
             try {
-                StorageFile ll = await LocalData.GetFileAsync(filename);
-                if (ll != null) {
-                    await ll.DeleteAsync();
+                StorageFile file = await LocalData.GetFileAsync(filename);
+                if (file != null) {
+                    await file.DeleteAsync();
                 }
             } catch (Exception e) { }
 
