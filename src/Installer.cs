@@ -87,18 +87,18 @@ namespace FullmoonStoreWP81
                 // is a full path for StorageFile.GetFileFromPathAsync.
                 string InstallerOutputPath = this.GetInstallationOutputFileByXAP(XAPFile.Path);
                 string InstallerConfirmPath = this.GetInstallationConfirmFileByXAP(XAPFile.Path);
-                bool InstallationConfiration = false;
+                bool InstallationConfirmation = false;
             
 
                 try {
                     StorageFile Confirm = await StorageFile.GetFileFromPathAsync(InstallerConfirmPath);
                     if (Confirm != null) {
-                        InstallationConfiration = true;
+                        InstallationConfirmation = true;
                     }
                 } catch (Exception e) { }
                 // Polls once a second until the confirmation file appears or the request is
                 // cancelled: by Cancel, by a later install or by a failed connect or send.
-                while (!InstallationConfiration) {
+                while (!InstallationConfirmation) {
                     if (token.IsCancellationRequested) {
                         break;
                     }
@@ -107,7 +107,7 @@ namespace FullmoonStoreWP81
                     try {
                         StorageFile Confirm = await StorageFile.GetFileFromPathAsync(InstallerConfirmPath);
                         if (Confirm != null) {
-                            InstallationConfiration = true;
+                            InstallationConfirmation = true;
                         }
                     } catch (Exception e) { }
                 }
@@ -203,9 +203,9 @@ namespace FullmoonStoreWP81
         /// </summary>
         public async Task ShowInstallationOutPut(String InstallerOutputPath) {
             try {
-                StorageFile InstalResult = await this.LocalData.GetFileAsync(InstallerOutputPath);
-                if (InstalResult != null) {
-                    var stream = await InstalResult.OpenAsync(FileAccessMode.Read);
+                StorageFile InstallResult = await this.LocalData.GetFileAsync(InstallerOutputPath);
+                if (InstallResult != null) {
+                    var stream = await InstallResult.OpenAsync(FileAccessMode.Read);
 
                     byte[] InstallationOutput;
                     using (stream) {
